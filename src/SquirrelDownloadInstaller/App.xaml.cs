@@ -1,0 +1,4 @@
+namespace SquirrelDownloadInstaller
+{
+    public partial class App : System.Windows.Application{}
+}
