@@ -42,61 +42,61 @@ namespace ClickOnceToSquirrel
                 
                 log.Info(String.Format("URL de deploiement = {0}", url));
 
-                // Stays null when the system proxy is chosen, so Squirrel's downloader keeps its
-                // default proxy.
-                WebProxy proxyEx = null;
-
-                // Le port n'est ajouté à l'adresse que s'il est un nombre non nul
-                string proxyPort = "";
-                int port = 0;
-                // An empty or non-numeric port, or 0, leaves the address without a port, e.g.
-                // "proxy" rather than "proxy:0".
-                if (int.TryParse(SquirrelDownloadInstaller.ProxyDialogView.GetProxyPort(), out port) && port != 0)
+                // Loops only on proxy errors after showing the proxy dialog; success breaks
+                // out and any other error returns without touching ClickOnce shortcuts.
+                while (true)
                 {
-                    proxyPort = ":" + port;
-                }
+                    // Stays null when the system proxy is chosen, so Squirrel's downloader keeps its
+                    // default proxy.
+                    WebProxy proxyEx = null;
 
-                // Si un proxy spécifique est utilisé, on construit le WebProxy correspondant
-                if (!SquirrelDownloadInstaller.ProxyDialogView.GetIsUsingSystemProxy())
-                {
-                    // Credentials si credentials systèmes
-                    if (SquirrelDownloadInstaller.ProxyDialogView.GetIsUsingSystemCredentials())
+                    // Le port n'est ajouté à l'adresse que s'il est un nombre non nul
+                    string proxyPort = "";
+                    int port = 0;
+                    // An empty or non-numeric port, or 0, leaves the address without a port, e.g.
+                    // "proxy" rather than "proxy:0".
+                    if (int.TryParse(SquirrelDownloadInstaller.ProxyDialogView.GetProxyPort(), out port) && port != 0)
                     {
-                        proxyEx = new WebProxy
-                        {
-                            Address = new Uri("http://" + SquirrelDownloadInstaller.ProxyDialogView.GetProxyAddress() + proxyPort),
-                            UseDefaultCredentials = true
-                        };
+                        proxyPort = ":" + port;
                     }
-                    // Credentials sinon, en fonction de ce qui a été spécifié
-                    else
+
+                    // Si un proxy spécifique est utilisé, on construit le WebProxy correspondant
+                    if (!SquirrelDownloadInstaller.ProxyDialogView.GetIsUsingSystemProxy())
                     {
-                        proxyEx = new WebProxy
+                        // Credentials si credentials systèmes
+                        if (SquirrelDownloadInstaller.ProxyDialogView.GetIsUsingSystemCredentials())
                         {
-                            Address = new Uri("http://" + SquirrelDownloadInstaller.ProxyDialogView.GetProxyAddress() + proxyPort),
-                            UseDefaultCredentials = false,
-                            Credentials = new NetworkCredential(SquirrelDownloadInstaller.ProxyDialogView.GetProxyUsername(), SquirrelDownloadInstaller.ProxyDialogView.GetProxyPassword())
-                        };
+                            proxyEx = new WebProxy
+                            {
+                                Address = new Uri("http://" + SquirrelDownloadInstaller.ProxyDialogView.GetProxyAddress() + proxyPort),
+                                UseDefaultCredentials = true
+                            };
+                        }
+                        // Credentials sinon, en fonction de ce qui a été spécifié
+                        else
+                        {
+                            proxyEx = new WebProxy
+                            {
+                                Address = new Uri("http://" + SquirrelDownloadInstaller.ProxyDialogView.GetProxyAddress() + proxyPort),
+                                UseDefaultCredentials = false,
+                                Credentials = new NetworkCredential(SquirrelDownloadInstaller.ProxyDialogView.GetProxyUsername(), SquirrelDownloadInstaller.ProxyDialogView.GetProxyPassword())
+                            };
+                        }
                     }
-                }
 
-                // Si le proxy a été défini, on l'applique au client à l'origine du check update de squirrel
-                FileDownloader fd = null;
+                    // Si le proxy a été défini, on l'applique au client à l'origine du check update de squirrel
+                    FileDownloader fd = null;
 
-                if (proxyEx != null)
-                {
-                    // Only built when a specific proxy is configured; a null FileDownloader lets
-                    // UpdateManager use its own default.
-                    fd = new FileDownloader(new WebClient() { Proxy = proxyEx });
-                }
+                    if (proxyEx != null)
+                    {
+                        // Only built when a specific proxy is configured; a null FileDownloader lets
+                        // UpdateManager use its own default.
+                        fd = new FileDownloader(new WebClient() { Proxy = proxyEx });
+                    }
 
-                // The proxy is read once before this block, so settings entered in the proxy
-                // dialog during the retry loop do not change this UpdateManager.
-                using (var updateManager = new UpdateManager(url, squirrel_app_name, Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), fd))
-                {
-                    // Loops only on proxy errors after showing the proxy dialog; success breaks
-                    // out and any other error returns without touching ClickOnce shortcuts.
-                    while (true)
+                    // Le proxy et l'UpdateManager sont recréés à chaque tentative, avec les paramètres
+                    // validés dans la boîte de dialogue du proxy.
+                    using (var updateManager = new UpdateManager(url, squirrel_app_name, Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), fd))
                     {
                         log.Info("Tentative d'installation de l'app Squirrel");
                         try
@@ -172,28 +172,28 @@ namespace ClickOnceToSquirrel
                             return;
                         }
                     }
-                    
-                    log.Info("Fin d'installation de l'app Squirrel");
+                }
+                
+                log.Info("Fin d'installation de l'app Squirrel");
 
-                    // ClickOnce shortcut cleanup is skipped when no ClickOnce name is configured.
-                    if (clickonce_app_name != null && clickonce_app_name.Length > 0)
+                // ClickOnce shortcut cleanup is skipped when no ClickOnce name is configured.
+                if (clickonce_app_name != null && clickonce_app_name.Length > 0)
+                {
+                    log.Info("Recherche des shortcuts clickonce");
+                    var appInfo = ClickOnceAppInfo.Find(clickonce_app_name);
+                    if (appInfo != null)
                     {
-                        log.Info("Recherche des shortcuts clickonce");
-                        var appInfo = ClickOnceAppInfo.Find(clickonce_app_name);
-                        if (appInfo != null)
-                        {
-                            log.Info("Suppression des shortcuts clickonce");
-                            var uninstaller = new ClickOnceToSquirrel.Uninstaller(log);
-                            await Task.Run(() => {
-                                // Run off the UI thread; only the last flag is set here, unlike
-                                // the full removal in RemoveClickOnce.
-                                uninstaller.Uninstall(appInfo, false, false, false, true);
-                            });
-                        }
-                        else
-                        {
-                            log.Info("Shortcuts clickonce non détectés");
-                        }
+                        log.Info("Suppression des shortcuts clickonce");
+                        var uninstaller = new ClickOnceToSquirrel.Uninstaller(log);
+                        await Task.Run(() => {
+                            // Run off the UI thread; only the last flag is set here, unlike
+                            // the full removal in RemoveClickOnce.
+                            uninstaller.Uninstall(appInfo, false, false, false, true);
+                        });
+                    }
+                    else
+                    {
+                        log.Info("Shortcuts clickonce non détectés");
                     }
                 }
             }
