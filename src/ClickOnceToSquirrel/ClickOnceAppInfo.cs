@@ -13,8 +13,6 @@ namespace ClickOnceToSquirrel
 
         // Nom de la sous-clé de l'entrée de désinstallation
         public string Key { get; private set; }
-        public string DisplayName { get; private set; }
-        public string UninstallString { get; private set; }
         public string ShortcutFolderName { get; private set; }
         public string ShortcutSuiteName { get; private set; }
         public string ShortcutFileName { get; private set; }
@@ -50,8 +48,6 @@ namespace ClickOnceToSquirrel
                         var info = new ClickOnceAppInfo
                         {
                             Key = name,
-                            DisplayName = appName,
-                            UninstallString = uninstallString,
                             ShortcutFolderName = key.GetValue("ShortcutFolderName") as string,
                             ShortcutSuiteName = key.GetValue("ShortcutSuiteName") as string,
                             ShortcutFileName = key.GetValue("ShortcutFileName") as string,
