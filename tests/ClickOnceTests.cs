@@ -16,9 +16,11 @@ namespace SquirrelDownloadInstaller.Tests
     public class ClickOnceTests : IDisposable
     {
         const string SideBySide = @"Software\Classes\Software\Microsoft\Windows\CurrentVersion\Deployment\SideBySide\2.0";
+        const string OtherToken = "0123456789abcdef";
 
         readonly string id = Guid.NewGuid().ToString("N").Substring(0, 8);
         readonly string appName;
+        readonly string partName;
         readonly string token = Guid.NewGuid().ToString("N").Substring(0, 16);
         readonly string desktopShortcut;
         readonly string appsFolder;
@@ -30,7 +32,7 @@ namespace SquirrelDownloadInstaller.Tests
         {
             appName = "test clickonce " + id;
             // The deployment, "q<id>.application", names its parts "q<id>..tion_<token>_...".
-            var partName = "q" + id.Substring(0, 3) + "..tion_{0}_0001.0000_" + id;
+            partName = "q" + id.Substring(0, 3) + "..tion_{0}_0001.0000_" + id;
 
             using (var entry = Registry.CurrentUser.CreateSubKey(ClickOnceAppInfo.UninstallKeyPath + @"\" + id))
             {
@@ -55,13 +57,13 @@ namespace SquirrelDownloadInstaller.Tests
 
             appsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Apps", "2.0", id);
             appFolder = Path.Combine(appsFolder, "data", string.Format(partName, token));
-            otherFolder = Path.Combine(appsFolder, "data", string.Format(partName, "0123456789abcdef"));
+            otherFolder = Path.Combine(appsFolder, "data", string.Format(partName, OtherToken));
             Directory.CreateDirectory(appFolder);
             Directory.CreateDirectory(otherFolder);
             File.WriteAllText(Path.Combine(appFolder, "lanrobex.exe"), "");
 
             Registry.CurrentUser.CreateSubKey(SideBySide + @"\" + id + @"\" + string.Format(partName, token)).Close();
-            Registry.CurrentUser.CreateSubKey(SideBySide + @"\" + id + @"\" + string.Format(partName, "0123456789abcdef")).Close();
+            Registry.CurrentUser.CreateSubKey(SideBySide + @"\" + id + @"\" + string.Format(partName, OtherToken)).Close();
         }
 
         public void Dispose()
@@ -84,8 +86,7 @@ namespace SquirrelDownloadInstaller.Tests
 
         bool KeyExists(string forToken)
         {
-            var name = "q" + id.Substring(0, 3) + "..tion_" + forToken + "_0001.0000_" + id;
-            using (var key = Registry.CurrentUser.OpenSubKey(SideBySide + @"\" + id + @"\" + name))
+            using (var key = Registry.CurrentUser.OpenSubKey(SideBySide + @"\" + id + @"\" + string.Format(partName, forToken)))
             {
                 return key != null;
             }
@@ -127,7 +128,7 @@ namespace SquirrelDownloadInstaller.Tests
             Assert.False(Directory.Exists(appFolder));
             Assert.False(KeyExists(token));
             Assert.True(Directory.Exists(otherFolder));
-            Assert.True(KeyExists("0123456789abcdef"));
+            Assert.True(KeyExists(OtherToken));
             Assert.Contains("Désinstallation du clickonce terminée", File.ReadAllText(logPath));
         }
 
