@@ -35,7 +35,7 @@ namespace SquirrelDownloadInstaller
             current_step = Math.Max(Math.Min(current_step, 100), 0); // clamp to 0-100
             // Maps 0-100 into the range, e.g. step 50 in range 3-90 gives 0.87 * 50 + 3 = 46.5%.
             var percent_scale = ((double)(range_end - range_start))/100;
-            var total = percent_scale * (double)current_step + (double)range_start;
+            var total = percent_scale * current_step + range_start;
 
             // Progress callbacks may come from background threads, so UI updates go through the
             // dispatcher.
