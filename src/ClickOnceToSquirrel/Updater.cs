@@ -184,7 +184,7 @@ namespace ClickOnceToSquirrel
                     if (appInfo != null)
                     {
                         log.Info("Suppression des shortcuts clickonce");
-                        var uninstaller = new ClickOnceToSquirrel.Uninstaller(log);
+                        var uninstaller = new Uninstaller(log);
                         await Task.Run(() => {
                             // Run off the UI thread; only the last flag is set here, unlike
                             // the full removal in RemoveClickOnce.
@@ -213,9 +213,7 @@ namespace ClickOnceToSquirrel
                 
                 log.Info(String.Format("URL de deploiement = {0}", url));
 
-                FileDownloader fd = null;
-
-                using (var updateManager = new UpdateManager(url, squirrel_app_name, Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), fd))
+                using (var updateManager = new UpdateManager(url, squirrel_app_name, Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), null))
                 {
                     var appInfo = ClickOnceAppInfo.Find(clickonce_app_name);
                     if (appInfo == null)
@@ -225,7 +223,7 @@ namespace ClickOnceToSquirrel
                     }
 
                     log.Info("Désinstallation de l'app ClickOnce");
-                    var uninstaller = new ClickOnceToSquirrel.Uninstaller(log);
+                    var uninstaller = new Uninstaller(log);
                     await Task.Run(() => {
                         // All flags set, unlike the shortcut-only call in InstallSquirrel.
                         uninstaller.Uninstall(appInfo, true, true, true, true);
